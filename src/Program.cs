@@ -121,11 +121,14 @@ namespace SPWarmUp
 
                     // The context, server root and HTTP client are shared statics replaced per
                     // site collection, so the recursive helpers always work against the collection
-                    // currently being warmed.
+                    // currently being warmed; the previous collection's are disposed first.
+                    using (_clientContext) { }
                     _clientContext = new ClientContext(url);
 
                     _serverRoot = url.Scheme + "://" + url.Authority;
 
+                    // Disposing the client also disposes the handler it was given.
+                    using (_client) { }
                     _handler = new HttpClientHandler();
                     // Page requests carry the Windows credentials of the user running the tool.
                     _handler.UseDefaultCredentials = true;

@@ -97,7 +97,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class ClientContext
+    public class ClientContext : IDisposable
     {
         private readonly string _serverRoot;
         private readonly HttpClient _client;
@@ -147,6 +147,11 @@ namespace Microsoft.SharePoint.Client
                     }
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            _client.Dispose();
         }
     }
 }
